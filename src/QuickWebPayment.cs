@@ -4,7 +4,7 @@ using Intelledox.Controller;
 using Intelledox.Model;
 using Intelledox.QAWizard.Design;
 using Microsoft.Extensions.Configuration;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using QuickWebConnector;
 using QuickWebConnector.App_Code;
 using System;
