@@ -388,7 +388,7 @@ namespace QuickWebPayment
                 DeleteAnswerFile(paymentResponse.SummaryDescription, answerFile);
               }
 
-              context.Response.Redirect(portalHost + "/wizard/" + log.ProjectGroupGuid + "/?LogGuid=" + newLog.LogGuid + "&customRequestPaymentId=" + context.Request.QueryString["customRequestPaymentId"].ToString() + modifier, false);
+              context.Response.Redirect(portalHost + "wizard/" + log.ProjectGroupGuid + "/?LogGuid=" + newLog.LogGuid + "&customRequestPaymentId=" + context.Request.QueryString["customRequestPaymentId"].ToString() + modifier, false);
             }
           }
         }
