@@ -39,15 +39,14 @@ LOGIN = (token(0xE3, b"\x07\x05" + COLLATION + b"\x00")
 def read_value(data, pos):
     """Reads one RPC parameter's TYPE_INFO and value; gives the value as SQLite stores it, and the position after it."""
     kind = data[pos]
-    if kind in (0xE7, 0xEF, 0xA7, 0xAF):
+    if kind == 0xE7:
         maxlen = struct.unpack_from("<H", data, pos + 1)[0]
         pos += 8
-        encoding = "utf-16-le" if kind in (0xE7, 0xEF) else "latin-1"
         if maxlen != 0xFFFF:
             length = struct.unpack_from("<H", data, pos)[0]
             if length == 0xFFFF:
                 return None, pos + 2
-            return data[pos + 2:pos + 2 + length].decode(encoding), pos + 2 + length
+            return data[pos + 2:pos + 2 + length].decode("utf-16-le"), pos + 2 + length
         if struct.unpack_from("<Q", data, pos)[0] == 0xFFFFFFFFFFFFFFFF:
             return None, pos + 8
         pos, raw = pos + 8, b""
@@ -55,7 +54,7 @@ def read_value(data, pos):
             length = struct.unpack_from("<I", data, pos)[0]
             raw, pos = raw + data[pos + 4:pos + 4 + length], pos + 4 + length
             if not length:
-                return raw.decode(encoding), pos
+                return raw.decode("utf-16-le"), pos
     pos += 4 if kind in (0x6A, 0x6C) else 2
     scale, length = data[pos - 1], data[pos]
     raw, pos = data[pos + 1:pos + 1 + length], pos + 1 + length
@@ -66,10 +65,8 @@ def read_value(data, pos):
     if kind in (0x6A, 0x6C):
         return (1 if raw[0] else -1) * int.from_bytes(raw[1:], "little") / 10 ** scale, pos
     if kind == 0x6F:
-        days, ticks = struct.unpack("<iI", raw) if length == 8 else (struct.unpack("<H", raw[:2])[0], struct.unpack("<H", raw[2:])[0] * 18000)
+        days, ticks = struct.unpack("<iI", raw)
         return (datetime.datetime(1900, 1, 1) + datetime.timedelta(days=days, milliseconds=ticks * 10 / 3)).isoformat(" "), pos
-    if kind == 0x6D:
-        return struct.unpack("<d" if length == 8 else "<f", raw)[0], pos
     return int.from_bytes(raw, "little", signed=True), pos
 
 
