@@ -184,7 +184,7 @@ namespace QuickWebPayment
             var whitelist = whitelistIpAddress.Split(',').ToList();
             var ipAddress = Utility.GetIP();
 
-            if (whitelist.FirstOrDefault(stringToCheck => stringToCheck.Contains(ipAddress)) != null)
+            if (whitelist.FirstOrDefault(stringToCheck => stringToCheck.Trim() == ipAddress) != null)
             {
               using (var command = new SqlCommand())
               {

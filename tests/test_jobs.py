@@ -95,10 +95,10 @@ def test_passback_marks_a_new_log_stores_the_result_and_redirects(db):
 
 
 def test_notification_from_an_address_outside_the_whitelist_stores_only_the_error(db):
-    ids = payment(db, whitelist="127.0.0.2,127.0.0.3")
+    ids = payment(db, whitelist="127.0.0.10,127.0.0.2")
     assert call(form=dict(FIELDS, sourceCode="1", customRequestPaymentId=ids["payment"]))[::2] == (500, ERROR_TEXT)
     stored = row(db, ids)
-    assert stored["ProcessingError"] == "The IP address '127.0.0.1' is not in white list '127.0.0.2,127.0.0.3'"
+    assert stored["ProcessingError"] == "The IP address '127.0.0.1' is not in white list '127.0.0.10,127.0.0.2'"
     assert stored["NotificationDate"] is None and stored["PaymentAmount"] is None
     assert answer_file_kept(db, ids)
 
