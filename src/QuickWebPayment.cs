@@ -354,7 +354,7 @@ namespace QuickWebPayment
               newLog.StartTimeUtc = DateTime.UtcNow;
               newLog.ProjectGroupGuid = log.ProjectGroupGuid;
               newLog.UserGuid = log.UserGuid;
-              ProjectLogController.InsertAsync(newLog, false);
+              ProjectLogController.InsertAsync(newLog, false).GetAwaiter().GetResult();
               ProjectLogController.UpdateAsync(
                 newLog.LogGuid,
                 System.Xml.Linq.XDocument.Parse(input.OuterXml),
@@ -362,7 +362,7 @@ namespace QuickWebPayment
                 newLog.ActionListStateId,
                 businessUnit.TenantKey,
                 0m,
-                0m);
+                0m).GetAwaiter().GetResult();
 
               using (var command = new SqlCommand())
               {
