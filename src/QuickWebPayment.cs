@@ -200,8 +200,8 @@ namespace QuickWebPayment
                 command.Parameters.AddWithValue("@ResponseDescription", response.ResponseDescription);
                 command.Parameters.AddWithValue("@SummaryCode", response.SummaryCode);
                 command.Parameters.AddWithValue("@SummaryDescription", response.SummaryDescription);
-                command.Parameters.AddWithValue("@SettlementDate", TimeZoneInfo.ConvertTimeToUtc(DateTime.ParseExact(response.SettlementDate, "yyyyMMdd", CultureInfo.InvariantCulture), timeZone));
-                command.Parameters.AddWithValue("@CreatedDate", TimeZoneInfo.ConvertTimeToUtc(DateTime.Parse(response.CreatedDateTime), timeZone));
+                command.Parameters.AddWithValue("@SettlementDate", response.SettlementDate == null ? (object)DBNull.Value : TimeZoneInfo.ConvertTimeToUtc(DateTime.ParseExact(response.SettlementDate, "yyyyMMdd", CultureInfo.InvariantCulture), timeZone));
+                command.Parameters.AddWithValue("@CreatedDate", response.CreatedDateTime == null ? (object)DBNull.Value : TimeZoneInfo.ConvertTimeToUtc(DateTime.Parse(response.CreatedDateTime), timeZone));
                 command.Parameters.AddWithValue("@NotificationDate", DateTime.UtcNow);
                 string inputStream;
                 using (Stream receiveStream = context.Request.InputStream)
@@ -378,8 +378,8 @@ namespace QuickWebPayment
                 command.Parameters.AddWithValue("@ResponseDescription", paymentResponse.ResponseDescription);
                 command.Parameters.AddWithValue("@SummaryCode", paymentResponse.SummaryCode);
                 command.Parameters.AddWithValue("@SummaryDescription", paymentResponse.SummaryDescription);
-                command.Parameters.AddWithValue("@SettlementDate", TimeZoneInfo.ConvertTimeToUtc(DateTime.ParseExact(paymentResponse.SettlementDate, "yyyyMMdd", CultureInfo.InvariantCulture), timeZone));
-                command.Parameters.AddWithValue("@CreatedDate", TimeZoneInfo.ConvertTimeToUtc(DateTime.Parse(paymentResponse.CreatedDateTime), timeZone));
+                command.Parameters.AddWithValue("@SettlementDate", paymentResponse.SettlementDate == null ? (object)DBNull.Value : TimeZoneInfo.ConvertTimeToUtc(DateTime.ParseExact(paymentResponse.SettlementDate, "yyyyMMdd", CultureInfo.InvariantCulture), timeZone));
+                command.Parameters.AddWithValue("@CreatedDate", paymentResponse.CreatedDateTime == null ? (object)DBNull.Value : TimeZoneInfo.ConvertTimeToUtc(DateTime.Parse(paymentResponse.CreatedDateTime), timeZone));
                 command.Parameters.AddWithValue("@PassbackDate", DateTime.UtcNow);
                 command.Parameters.AddWithValue("@Passback", context.Request.QueryString.ToString());
                 command.ExecuteNonQuery();

@@ -81,15 +81,15 @@ def test_cancel_stores_the_date_and_redirects_to_the_wizard(db):
 
 def test_passback_marks_a_new_log_stores_the_result_and_redirects(db):
     ids = payment(db)
-    status, location, _ = call(dict(FIELDS, customRequestPaymentId=ids["payment"]))
+    status, location, _ = call(dict(FIELDS, createdDateTime="", customRequestPaymentId=ids["payment"]))
     assert status == 302
     log = db.execute("SELECT * FROM ProjectLog WHERE LogGuid <> ? AND ProjectGroupGuid = ?", (ids["log"], ids["group"])).fetchone()
     assert location == "http://portal.test/wizard/%s/?LogGuid=%s&customRequestPaymentId=%s" % (ids["group"], log["LogGuid"], ids["payment"])
     assert '<Label name="RequestPaymentId">%s</Label>' % ids["payment"] in log["AnswerFile"]
     assert '<Label name="QuickWebPaymentStatus">PostPayment</Label>' in log["AnswerFile"]
     stored = row(db, ids)
-    assert (stored["PaymentAmount"], stored["ReceiptNumber"], stored["SummaryDescription"], stored["SettlementDate"]) == \
-        (100.5, "R123", "Approved", "2026-12-13 13:00:00")
+    assert (stored["PaymentAmount"], stored["ReceiptNumber"], stored["SummaryDescription"], stored["SettlementDate"], stored["CreatedDate"]) == \
+        (100.5, "R123", "Approved", "2026-12-13 13:00:00", None)
     assert "receiptNumber=R123" in stored["Passback"]
     assert not answer_file_kept(db, ids)
 
@@ -110,10 +110,10 @@ def test_request_without_the_expected_fields_answers_the_error_text_and_touches_
     assert [tuple(stored) for stored in db.execute("SELECT * FROM QuickWebPayment")] == before
 
 
-def test_declined_notification_keeps_the_answer_file(db):
+def test_declined_notification_without_dates_keeps_the_answer_file(db):
     ids = payment(db)
-    assert call(form=dict(FIELDS, summaryCode="1", sourceCode="1", customRequestPaymentId=ids["payment"]))[::2] == (200, "Success")
-    assert row(db, ids)["SummaryDescription"] == "Declined"
+    assert call(form=dict(FIELDS, settlementDate="", createdDateTime="", summaryCode="1", sourceCode="1", customRequestPaymentId=ids["payment"]))[::2] == (200, "Success")
+    assert tuple(row(db, ids)[key] for key in ("SummaryDescription", "SettlementDate", "CreatedDate")) == ("Declined", None, None)
     assert answer_file_kept(db, ids)
 
 
