@@ -67,7 +67,7 @@ namespace QuickWebPayment
           else if (!string.IsNullOrEmpty(context.Request.QueryString["cancel"]))
           {
             request = QuickWebRequest.Cancel;
-            requestPaymentId = new Guid(context.Request.QueryString["cancel"].ToString());
+            requestPaymentId = new Guid(context.Request.QueryString["cancel"]);
           }
           else if (!string.IsNullOrEmpty(context.Request.QueryString["customRequestPaymentId"]))
           {
@@ -89,7 +89,7 @@ namespace QuickWebPayment
             {
               if (!reader.HasRows)
               {
-                throw new Exception("Invalid RequestPaymentId '" + requestPaymentId.ToString() + "'");
+                throw new Exception("Invalid RequestPaymentId '" + requestPaymentId + "'");
               }
               reader.Read();
               userGuid = new Guid(reader["UserGuid"].ToString());
@@ -252,7 +252,7 @@ namespace QuickWebPayment
                 command.ExecuteNonQuery();
               }
               //Return to the portal
-              context.Response.Redirect(portalHost + "wizard/" + answerFile.ProjectGroupGuid.ToString() + "/?AnswerFileId=" + answerFile.AnswerFileId + "&cancel=true" + modifier, false);
+              context.Response.Redirect(portalHost + "wizard/" + answerFile.ProjectGroupGuid + "/?AnswerFileId=" + answerFile.AnswerFileId + "&cancel=true" + modifier, false);
             }
             else if (request == QuickWebRequest.Passback)
             {
@@ -388,7 +388,7 @@ namespace QuickWebPayment
                 DeleteAnswerFile(paymentResponse.SummaryDescription, answerFile);
               }
 
-              context.Response.Redirect(portalHost + "wizard/" + log.ProjectGroupGuid + "/?LogGuid=" + newLog.LogGuid + "&customRequestPaymentId=" + context.Request.QueryString["customRequestPaymentId"].ToString() + modifier, false);
+              context.Response.Redirect(portalHost + "wizard/" + log.ProjectGroupGuid + "/?LogGuid=" + newLog.LogGuid + "&customRequestPaymentId=" + context.Request.QueryString["customRequestPaymentId"] + modifier, false);
             }
           }
         }
@@ -412,7 +412,7 @@ namespace QuickWebPayment
         }
 
 
-        EventLogController.Log("QuickWeb Payment Handler Error: " + ex.Message + " - RequestPaymentId: " + requestPaymentId.ToString(), EventLevel.Error);
+        EventLogController.Log("QuickWeb Payment Handler Error: " + ex.Message + " - RequestPaymentId: " + requestPaymentId, EventLevel.Error);
         context.Response.ContentType = "text/plain";
         context.Response.Write("An error has occured please contact your system administrator.");
 
