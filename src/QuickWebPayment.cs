@@ -114,43 +114,43 @@ namespace QuickWebPayment
             var response = new CreatePaymentResponse();
 
             // Make sure just the expected parameters are being parsed
-            IEnumerator requestValues = context.Request.Form.GetEnumerator();
-            while (requestValues.MoveNext())
+            IEnumerator formKeys = context.Request.Form.GetEnumerator();
+            while (formKeys.MoveNext())
             {
-              string requestValue = (string)requestValues.Current;
-              if (requestValue == "paymentAmount" && !string.IsNullOrEmpty(context.Request.Form["paymentAmount"]))
+              string formKey = (string)formKeys.Current;
+              if (formKey == "paymentAmount" && !string.IsNullOrEmpty(context.Request.Form["paymentAmount"]))
               {
                 response.PaymentAmount = decimal.Parse(context.Request.Form["paymentAmount"]);
               }
-              if (requestValue == "surchargeAmount" && !string.IsNullOrEmpty(context.Request.Form["surchargeAmount"]))
+              if (formKey == "surchargeAmount" && !string.IsNullOrEmpty(context.Request.Form["surchargeAmount"]))
               {
                 response.SurchargeAmount = decimal.Parse(context.Request.Form["surchargeAmount"]);
               }
-              if (requestValue == "receiptNumber" && !string.IsNullOrEmpty(context.Request.Form["receiptNumber"]))
+              if (formKey == "receiptNumber" && !string.IsNullOrEmpty(context.Request.Form["receiptNumber"]))
               {
                 response.ReceiptNumber = context.Request.Form["receiptNumber"];
               }
-              if (requestValue == "cardScheme" && !string.IsNullOrEmpty(context.Request.Form["cardScheme"]))
+              if (formKey == "cardScheme" && !string.IsNullOrEmpty(context.Request.Form["cardScheme"]))
               {
                 response.CardScheme = context.Request.Form["cardScheme"];
               }
-              if (requestValue == "settlementDate" && !string.IsNullOrEmpty(context.Request.Form["settlementDate"]))
+              if (formKey == "settlementDate" && !string.IsNullOrEmpty(context.Request.Form["settlementDate"]))
               {
                 response.SettlementDate = context.Request.Form["settlementDate"];
               }
-              if (requestValue == "createdDateTime" && !string.IsNullOrEmpty(context.Request.Form["createdDateTime"]))
+              if (formKey == "createdDateTime" && !string.IsNullOrEmpty(context.Request.Form["createdDateTime"]))
               {
                 response.CreatedDateTime = context.Request.Form["createdDateTime"];
               }
-              if (requestValue == "responseCode" && !string.IsNullOrEmpty(context.Request.Form["responseCode"]))
+              if (formKey == "responseCode" && !string.IsNullOrEmpty(context.Request.Form["responseCode"]))
               {
                 response.ResponseCode = context.Request.Form["responseCode"];
               }
-              if (requestValue == "responseDescription" && !string.IsNullOrEmpty(context.Request.Form["responseDescription"]))
+              if (formKey == "responseDescription" && !string.IsNullOrEmpty(context.Request.Form["responseDescription"]))
               {
                 response.ResponseDescription = context.Request.Form["responseDescription"];
               }
-              if (requestValue == "summaryCode" && !string.IsNullOrEmpty(context.Request.Form["summaryCode"]))
+              if (formKey == "summaryCode" && !string.IsNullOrEmpty(context.Request.Form["summaryCode"]))
               {
                 response.SummaryCode = context.Request.Form["summaryCode"];
               }
@@ -203,15 +203,15 @@ namespace QuickWebPayment
                 command.Parameters.AddWithValue("@SettlementDate", response.SettlementDate == null ? (object)DBNull.Value : TimeZoneInfo.ConvertTimeToUtc(DateTime.ParseExact(response.SettlementDate, "yyyyMMdd", CultureInfo.InvariantCulture), timeZone));
                 command.Parameters.AddWithValue("@CreatedDate", response.CreatedDateTime == null ? (object)DBNull.Value : TimeZoneInfo.ConvertTimeToUtc(DateTime.Parse(response.CreatedDateTime), timeZone));
                 command.Parameters.AddWithValue("@NotificationDate", DateTime.UtcNow);
-                string inputStream;
+                string notification;
                 using (Stream receiveStream = context.Request.InputStream)
                 {
                   using (StreamReader readStream = new StreamReader(receiveStream, Encoding.UTF8))
                   {
-                    inputStream = readStream.ReadToEnd();
+                    notification = readStream.ReadToEnd();
                   }
                 }
-                command.Parameters.AddWithValue("@Notification", inputStream);
+                command.Parameters.AddWithValue("@Notification", notification);
                 command.ExecuteNonQuery();
               }
 
