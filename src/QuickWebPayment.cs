@@ -329,20 +329,20 @@ namespace QuickWebPayment
               var input = new XmlDocument();
               input.LoadXml(log.AnswerFile);
 
-              XmlNode labelActionNode = input.SelectSingleNode("AnswerFile/AnswerLabels/Label[@name='RequestPaymentId']");
-              if (labelActionNode != null)
+              XmlNode requestPaymentIdNode = input.SelectSingleNode("AnswerFile/AnswerLabels/Label[@name='RequestPaymentId']");
+              if (requestPaymentIdNode != null)
               {
-                labelActionNode.InnerText = requestPaymentId.ToString();
+                requestPaymentIdNode.InnerText = requestPaymentId.ToString();
               }
               else
               {
                 throw new Exception("Unable to find 'RequestPaymentId' label question, see the Infiniti QuickWeb Connector documentation for more information");
               }
 
-              XmlNode labelNode = input.SelectSingleNode("AnswerFile/AnswerLabels/Label[@name='QuickWebPaymentStatus']");
-              if (labelNode != null)
+              XmlNode paymentStatusNode = input.SelectSingleNode("AnswerFile/AnswerLabels/Label[@name='QuickWebPaymentStatus']");
+              if (paymentStatusNode != null)
               {
-                labelNode.InnerText = "PostPayment";
+                paymentStatusNode.InnerText = "PostPayment";
               }
               else
               {
